@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.ConfigurationManagement.ManagementProvider;
 using Xunit;
@@ -12,11 +11,6 @@ namespace UpgradeMonitor.Tests
     public class ScriptTests
     {
         private const string Before1810 = "5.00.8692.1000";
-
-        private static string SourceFile(string name, [CallerFilePath] string here = "")
-        {
-            return File.ReadAllText(Path.Combine(Path.GetDirectoryName(here), "..", "src", name));
-        }
 
         private static IResultObject Script(ConnectionManagerBase wql, string name)
         {
@@ -36,7 +30,7 @@ namespace UpgradeMonitor.Tests
             foreach (var (name, file) in new[] { ("TSLaunch - Reset", "ResetTSLaunch.ps1"), ("TSLaunch - Remove", "RemoveTSLaunch.ps1"), ("TSLaunch - Kill UPGB", "UninstallUPGBackground.ps1") })
             {
                 var script = Script(wql, name);
-                Assert.Equal(SourceFile(file), Encoding.Unicode.GetString(Convert.FromBase64String(script["Script"].StringValue)));
+                Assert.Equal(File.ReadAllText(ConsoleTests.SourcePath(file)), Encoding.Unicode.GetString(Convert.FromBase64String(script["Script"].StringValue)));
                 Assert.Equal(3, script["ApprovalState"].IntegerValue);
                 Assert.Equal(namesAuthor, Record.Exception(() => script["Author"]) == null);
                 Assert.Equal(namesAuthor, Record.Exception(() => script["Approver"]) == null);
