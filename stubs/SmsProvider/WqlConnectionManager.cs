@@ -65,7 +65,7 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine
                     return Delete(Find((string)parameters["WQLSelect"]));
                 case "SMS_StatusMessage.DeleteByID":
                     var ids = ((IEnumerable)parameters["RecordIDs"]).Cast<object>().Select(Convert.ToInt64).ToList();
-                    return Delete(instances.Where(i => i.ClassName == "SMS_StatMsgWithInsStrings" && ids.Contains(Convert.ToInt64(i.Get("RecordID")))).ToList());
+                    return Delete(Find("SELECT * FROM SMS_StatMsgWithInsStrings").Where(i => ids.Contains(Convert.ToInt64(i.Get("RecordID")))).ToList());
                 case "SMS_ClientOperation.InitiateClientOperationEx":
                     instances.Add(new ResultObject("SMS_ClientOperation", parameters));
                     return ResultObject.Return(0);
