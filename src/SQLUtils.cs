@@ -34,12 +34,13 @@ namespace UpgradeMonitor
       string WhereCondition = string.Format("(M.RecordID >= {0}) AND ", FirstValidRecordId);
 
       TotalList.Clear();
+      LastRecId = FirstValidRecordId;
       try
       {
         using (SqlConnection con = new SqlConnection(sSqlConnectionString))
         {
           con.Open();
-          using (SqlCommand com = new SqlCommand("SELECT M.MachineName, M.InsString1, M.InsString2, M.InsString3, M.InsString4, M.InsString5, M.InsString10, M.Time, M.RecordId " + "FROM v_StatMsgWithInsStrings as M " + "WHERE " + WhereCondition + "(M.InsString1 LIKE 'TSLaunch%')", con))
+          using (SqlCommand com = new SqlCommand("SELECT M.MachineName, M.InsString1, M.InsString2, M.InsString3, M.InsString4, M.InsString5, M.InsString10, M.Time, M.RecordId " + "FROM v_StatMsgWithInsStrings as M " + "WHERE " + WhereCondition + "(M.InsString1 LIKE 'TSLaunch%') ORDER BY M.RecordId", con))
           {
             using (SqlDataReader reader = com.ExecuteReader())
             {
@@ -84,7 +85,7 @@ namespace UpgradeMonitor
         using (SqlConnection con = new SqlConnection(sSqlConnectionString))
         {
           con.Open();
-          using (SqlCommand com = new SqlCommand("SELECT M.MachineName, M.InsString1, M.InsString2, M.InsString3, M.InsString4, M.InsString5, M.InsString10, M.Time, M.RecordId " + "FROM v_StatMsgWithInsStrings as M " + "WHERE (M.RecordId > @LastRecId) AND (M.InsString1 LIKE 'TSLaunch%')", con))
+          using (SqlCommand com = new SqlCommand("SELECT M.MachineName, M.InsString1, M.InsString2, M.InsString3, M.InsString4, M.InsString5, M.InsString10, M.Time, M.RecordId " + "FROM v_StatMsgWithInsStrings as M " + "WHERE (M.RecordId > @LastRecId) AND (M.InsString1 LIKE 'TSLaunch%') ORDER BY M.RecordId", con))
           {
             com.Parameters.AddWithValue("LastRecId", LastRecId);
             using (SqlDataReader reader = com.ExecuteReader())

@@ -690,7 +690,7 @@ namespace UpgradeMonitor
 			dgAllStatus_SelectionChanged(this, null);
 		}
 
-		private static readonly Regex _regex = new Regex("[^0-9.-]+");
+		private static readonly Regex _regex = new Regex("[^0-9]+");
 		private bool IsTextAllowed(string text)
 		{
 			return !_regex.IsMatch(text);
@@ -879,7 +879,7 @@ namespace UpgradeMonitor
 			{
 				advertId = (cmbAdvertisements.SelectedItem as Advertisement).AdvertisementId;
 				hours = Convert.ToDouble(tbHours.Text);
-				ActiveClient = (cmbClients.SelectedItem as Computer).Name;
+				ActiveClient = (cmbClients.SelectedItem as Computer)?.Name;
 
 				if (!string.IsNullOrEmpty(advertId))
 				{
@@ -889,7 +889,7 @@ namespace UpgradeMonitor
 					var view = CollectionViewSource.GetDefaultView(cmbClients.ItemsSource) as CollectionView;
 					view.Filter = CustomFilterMonitor;
 
-					cmbClients.SelectedItem = Clients.Where(x => x.Name.Equals(ActiveClient)).First();
+					cmbClients.SelectedItem = Clients.Where(x => x.Name.Equals(ActiveClient)).FirstOrDefault();
 				}
 			}
 			catch

@@ -31,6 +31,10 @@ namespace UpgradeMonitor
             foundChild = (T)childVisual;
             break;
           }
+
+          foundChild = FindChild<T>(childVisual, childName);
+
+          if (foundChild != null) break;
         }
         else
         {
