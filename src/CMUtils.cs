@@ -90,9 +90,9 @@ namespace UpgradeMonitor
             try
             {
                 var query = "SELECT ResourceID FROM SMS_R_System Where Name = '" + EscapeWql(ComputerName) + "'";
-                foreach (IResultObject tsList in wql.QueryProcessor.ExecuteQuery(query))
+                foreach (IResultObject resource in wql.QueryProcessor.ExecuteQuery(query))
                 {
-                    ResourceId = tsList["ResourceID"].StringValue;
+                    ResourceId = resource["ResourceID"].StringValue;
                     break;
                 }
             }
@@ -183,7 +183,7 @@ namespace UpgradeMonitor
                 wmiParameters.Add("Script", GetEncodedScript(ScriptType.Reset));
                 wmiParameters.Add("ScriptGuid", System.Guid.NewGuid().ToString().ToUpper());
                 wmiParameters.Add("ScriptType", 0);
-                wmiParameters.Add("ScriptVersion", 1.ToString());
+                wmiParameters.Add("ScriptVersion", "1");
                 wmiParameters.Add("ParamsDefinition", string.Empty);
                 wmiParameters.Add("ParameterlistXML", string.Empty);
 
@@ -193,7 +193,7 @@ namespace UpgradeMonitor
                     var user = Environment.UserName;
                     wmiParameters.Add("Author", domain + "\\" + user);
                 }
-                var result = wql.ExecuteMethod("SMS_Scripts", "CreateScripts", wmiParameters);
+                wql.ExecuteMethod("SMS_Scripts", "CreateScripts", wmiParameters);
                 return true;
             }
             catch
@@ -211,7 +211,7 @@ namespace UpgradeMonitor
                 parameters.Add("Script", GetEncodedScript(ScriptType.Remove));
                 parameters.Add("ScriptGuid", System.Guid.NewGuid().ToString().ToUpper());
                 parameters.Add("ScriptType", 0);
-                parameters.Add("ScriptVersion", 1.ToString());
+                parameters.Add("ScriptVersion", "1");
                 parameters.Add("ParamsDefinition", string.Empty);
                 parameters.Add("ParameterlistXML", string.Empty);
                 if (!IsCM1810)
@@ -220,7 +220,7 @@ namespace UpgradeMonitor
                     var user = Environment.UserName;
                     parameters.Add("Author", domain + "\\" + user);
                 }
-                var result = wql.ExecuteMethod("SMS_Scripts", "CreateScripts", parameters);
+                wql.ExecuteMethod("SMS_Scripts", "CreateScripts", parameters);
                 return true;
             }
             catch
@@ -238,7 +238,7 @@ namespace UpgradeMonitor
                 wmiParameters.Add("Script", GetEncodedScript(ScriptType.KillUPG));
                 wmiParameters.Add("ScriptGuid", System.Guid.NewGuid().ToString().ToUpper());
                 wmiParameters.Add("ScriptType", 0);
-                wmiParameters.Add("ScriptVersion", 1.ToString());
+                wmiParameters.Add("ScriptVersion", "1");
                 wmiParameters.Add("ParamsDefinition", string.Empty);
                 wmiParameters.Add("ParameterlistXML", string.Empty);
                 if (!IsCM1810)
@@ -247,7 +247,7 @@ namespace UpgradeMonitor
                     var user = Environment.UserName;
                     wmiParameters.Add("Author", domain + "\\" + user);
                 }
-                var result = wql.ExecuteMethod("SMS_Scripts", "CreateScripts", wmiParameters);
+                wql.ExecuteMethod("SMS_Scripts", "CreateScripts", wmiParameters);
                 return true;
             }
             catch
