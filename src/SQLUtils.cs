@@ -20,13 +20,12 @@ namespace UpgradeMonitor
     public static void SetSqlConnectionString(DBConnection con)
     {
       string ServerName = con.ServerName;
-      string InstanceName = con.DatabaseName;
-      string SubInstanceName = string.Empty;
-      SubInstanceName = InstanceName.Contains(@"\") ? InstanceName.Split('\\')[0] : string.Empty;
-      InstanceName = InstanceName.Contains(@"\") ? InstanceName.Split('\\')[1] : InstanceName;
-      ServerName = string.IsNullOrEmpty(SubInstanceName) ? ServerName : ServerName + @"\" + SubInstanceName;
+      string DatabaseName = con.DatabaseName;
+      string InstanceName = DatabaseName.Contains(@"\") ? DatabaseName.Split('\\')[0] : string.Empty;
+      DatabaseName = DatabaseName.Contains(@"\") ? DatabaseName.Split('\\')[1] : DatabaseName;
+      ServerName = string.IsNullOrEmpty(InstanceName) ? ServerName : ServerName + @"\" + InstanceName;
 
-      sSqlConnectionString = "Server='tcp:" + ServerName + "," + con.Port + "';Database='" + InstanceName + "';Trusted_Connection=True;MultipleActiveResultSets=True";
+      sSqlConnectionString = "Server='tcp:" + ServerName + "," + con.Port + "';Database='" + DatabaseName + "';Trusted_Connection=True;MultipleActiveResultSets=True";
     }
 
     public static void CreateTotalList()
