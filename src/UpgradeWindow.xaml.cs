@@ -33,10 +33,10 @@ namespace UpgradeMonitor
 		private readonly ConnectionManagerBase sccm;
 		private string SiteCode = string.Empty;
 		private string sSelectedComputer = string.Empty;
-		private readonly string TooltipRemove = $"Removes all previous schedules and ends all attempts to run TSLaunch on the selected computer ";
-		private readonly string TooltipRun = $"Removes all existing schedules and reruns TSLaunch on the selected computer ";
-		private readonly string TooltipKillUPG = $"Uninstalls UPGBackground from the selected computer ";
-		private readonly string TooltipClearHist = $"Deletes all status messages from the selected computer ";
+		private readonly string TooltipRemove = "Removes all previous schedules and ends all attempts to run TSLaunch on the selected computer ";
+		private readonly string TooltipRun = "Removes all existing schedules and reruns TSLaunch on the selected computer ";
+		private readonly string TooltipKillUPG = "Uninstalls UPGBackground from the selected computer ";
+		private readonly string TooltipClearHist = "Deletes all status messages from the selected computer ";
 
 		private bool IsScriptsAvailable = false;
 		private bool DropDownClosing = false;
@@ -143,12 +143,6 @@ namespace UpgradeMonitor
 
 					if (DiffListCount > 0)
 						result.Add(new PreflightStatusCount { Message = "No Status", Count = DiffListCount });
-
-					int computerswithstatus = 0;
-					result.ToList().ForEach(s =>
-					{
-						computerswithstatus = computerswithstatus + s.Count;
-					});
 
 					PreflightChart.Palette = MakePreflightChartPalette(result);
 					int total = 0;
@@ -437,11 +431,11 @@ namespace UpgradeMonitor
 
 			var stats = new ObservableCollection<Dictionary<string, object>>();
 
-			var LogEntires = SQLUtils.TotalList.Where(x => x.InsString2.Equals(item["SessionID"]) && x.InsString1.Equals("TSLaunchLog"));
-			if (LogEntires == null)
+			var LogEntries = SQLUtils.TotalList.Where(x => x.InsString2.Equals(item["SessionID"]) && x.InsString1.Equals("TSLaunchLog"));
+			if (LogEntries == null)
 				return;
 
-			LogEntires.OrderByDescending(o => o.dt).ToList().ForEach(mess =>
+			LogEntries.OrderByDescending(o => o.dt).ToList().ForEach(mess =>
 			{
 				var temp = new Dictionary<string, object>();
 				temp.Add("Time", mess.dt);
@@ -523,11 +517,11 @@ namespace UpgradeMonitor
 			try
 			{
 
-				var LogEntires = SQLUtils.TotalList.Where(x => x.InsString2.Equals(item["SessionID"]) && x.InsString1.Equals("TSLaunchLog"));
-				if (LogEntires == null)
+				var LogEntries = SQLUtils.TotalList.Where(x => x.InsString2.Equals(item["SessionID"]) && x.InsString1.Equals("TSLaunchLog"));
+				if (LogEntries == null)
 					return;
 
-				LogEntires.OrderByDescending(o => o.dt).ToList().ForEach(mess =>
+				LogEntries.OrderByDescending(o => o.dt).ToList().ForEach(mess =>
 				{
 					try
 					{
@@ -1044,8 +1038,8 @@ namespace UpgradeMonitor
 			var edgePanel = VisualHelper.FindChild<System.Windows.Controls.DataVisualization.Charting.Primitives.EdgePanel>(sender as Chart, "ChartArea");
 			if (edgePanel != null)
 			{
-				((Grid)edgePanel.Children.OfType<Grid>().FirstOrDefault())?.SetValue(Grid.BackgroundProperty, new SolidColorBrush(Colors.Transparent));
-				((Border)edgePanel.Children.OfType<Border>().FirstOrDefault())?.SetValue(Border.BorderBrushProperty, new SolidColorBrush(Colors.Transparent));
+				edgePanel.Children.OfType<Grid>().FirstOrDefault()?.SetValue(Grid.BackgroundProperty, new SolidColorBrush(Colors.Transparent));
+				edgePanel.Children.OfType<Border>().FirstOrDefault()?.SetValue(Border.BorderBrushProperty, new SolidColorBrush(Colors.Transparent));
 			}
 			var legend = VisualHelper.FindChild<System.Windows.Controls.DataVisualization.Legend>(sender as Chart, "Legend");
 			if (legend != null)
@@ -1057,14 +1051,14 @@ namespace UpgradeMonitor
 
 		private void Chart_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
-			if ((sender as Chart) is Chart c)
+			if (sender is Chart c)
 			{
 				c.MinWidth = c.Visibility == Visibility.Hidden ? 0 : 200;
 				c.Width = c.MinWidth == 0 ? 0 : double.NaN;
 			}
 		}
 
-		private LinearGradientBrush GradientCol(string color, bool UsegGradient)
+		private LinearGradientBrush GradientCol(string color, bool useGradient)
 		{
 			SolidColorBrush dark = (SolidColorBrush)new BrushConverter().ConvertFrom(color);
 			LinearGradientBrush gradient = new LinearGradientBrush();
@@ -1074,7 +1068,7 @@ namespace UpgradeMonitor
 			GradientStop gradientStop = new GradientStop(dark.Color, 0.0);
 			gradient.GradientStops.Add(gradientStop);
 
-			if (UsegGradient)
+			if (useGradient)
 				gradient.GradientStops.Add(new GradientStop(Colors.LightGray, 1.0));
 			else
 				gradient.GradientStops.Add(new GradientStop(dark.Color, 1.0));
@@ -1100,7 +1094,7 @@ namespace UpgradeMonitor
 
 		private void SetMinDate(object sender)
 		{
-			if ((sender as DatePicker) is DatePicker d)
+			if (sender is DatePicker d)
 			{
 				string min = "09/04/2018";
 
@@ -1113,7 +1107,7 @@ namespace UpgradeMonitor
 					if (Convert.ToDateTime(d.Text) <= Convert.ToDateTime(min))
 						d.SelectedDate = DateTime.Today.AddDays(-10);
 
-					if (Convert.ToDateTime(d.Text) > Convert.ToDateTime(today))
+					if (Convert.ToDateTime(d.Text) > today)
 						d.SelectedDate = today.AddDays(-10);
 				}
 				catch
